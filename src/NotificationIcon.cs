@@ -87,6 +87,38 @@ namespace Solbelia.ZWaveCommander
 		#region Startup and exit
 
 		/// <summary>
+		/// Sets up the tray icon, Growl, the Z-Wave controller and its devices, the TCP server, the
+		/// HTTP listener, the Bonjour announcement and the minute timer.
+		/// </summary>
+		public NotificationIcon()
+		{
+			socketClientList = new List<Socket>();
+			verificationNumber = new Random().Next();
+
+			notifyIcon = new System.Windows.Forms.NotifyIcon();
+			notifyIcon.Icon = new System.Drawing.Icon(typeof(NotificationIcon).Assembly.GetManifestResourceStream("ZWaveCommander.ico"));
+			notifyIcon.ContextMenu = new ContextMenu(CreateMenu());
+			notifyIcon.DoubleClick += new EventHandler(OnOpen);
+
+			growl = new GrowlNotify();
+			growl.GrowlConnector = new GrowlConnector();
+
+			ZWaveConnect();
+			devices = ZWaveGetDevices();
+
+			StartTcpServerIfNecessary();
+			server.Prefixes.Add("http://*:" + preferences.HttpPort + "/");
+			server.Start();
+			ThreadPool.QueueUserWorkItem(new WaitCallback(HttpListenerLoop));
+
+			StartZeroconfAnnounce();
+
+			AppTimer = new Timer(60 * 1000);
+			AppTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
+			AppTimer.Start();
+		}
+
+		/// <summary>
 		/// The context menu to display when right clicking the system tray icon.
 		/// </summary>
 		/// <returns>the context menu</returns>
@@ -1188,7 +1220,7 @@ namespace Solbelia.ZWaveCommander
    		public string ZWaveThermostatMode(byte NodeId, byte ModeId)
    		{
    			string status = "ERROR";
-   			log.DebugFormat("Setting Thermostat with NodeId [{0}] to mode [{1}].", NodeId);
+   			log.DebugFormat("Setting Thermostat with NodeId [{0}] to mode [{1}].", NodeId, ModeId);
    			
    			if (controller.IsConnected)
    			{
@@ -1510,7 +1542,7 @@ namespace Solbelia.ZWaveCommander
 			
 			type = "_http._tcp.";
 			name = "ZWaveCommander " + System.Environment.MachineName;
-			port = preferences.TcpPort;
+			port = preferences.HttpPort;
 			
 			netService = new NetService(domain, type, name, port);
 

@@ -166,6 +166,28 @@ namespace Solbelia.ZWaveCommander
         public List<ZoneWrapper> Zones;
     #endregion
 
+		#region Public Constructors
+        /// <summary>
+        /// XmlSerializer needs this public parameterless constructor. Every setting starts at its
+        /// default, with no device properties, scenes or zones.
+        /// </summary>
+        public Preferences()
+        {
+            TcpPort = DEFAULT_PORT;
+            HttpPort = DEFAULT_HTTP_PORT;
+            TcpMaxConnections = DEFAULT_CONNECTIONS;
+            PollIntervalInMinutes = DEFAULT_POLL_INTERVAL_IN_MINS;
+            QuickContactClosureInMilliseconds = DEFAULT_QUICK_CONTACT_CLOSURE_MS;
+            Password = DEFAULT_PASSWORD;
+            ComPort = DEFAULT_COM_PORT;
+            Latitude = DEFAULT_LATITUDE;
+            Longitude = DEFAULT_LONGITUDE;
+            ZwaveDeviceProperties = new SerializableDictionary<byte, ZwaveDeviceProperties>();
+            Scenes = new List<SceneWrapper>();
+            Zones = new List<ZoneWrapper>();
+        }
+		#endregion
+
 		#region Save, Load, EncodePassword Methods and Version
         /// <summary>
          /// Loads the preferences

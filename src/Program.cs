@@ -31,6 +31,21 @@ internal class AppEntry
     }
 }
 
+/// <summary>
+/// Configures log4net from the exe's .config, once.
+/// </summary>
+internal class Bootstrapper
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void Initialize()
+    {
+        if (!LogManager.GetRepository().Configured)
+        {
+            XmlConfigurator.Configure();
+        }
+    }
+}
+
 internal class KeyIndex
 {
     internal static Dictionary<string, int> Indexes;
