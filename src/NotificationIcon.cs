@@ -1201,7 +1201,7 @@ namespace Solbelia.ZWaveCommander
                             }
                             
                     	   	//update the UI on the clients
-                    	    BroadcastMessage(w.ToUpdateSocketString());
+                    	    BroadcastMessage(w.ToUpdateSocketString() + Environment.NewLine);
                     	    BroadcastMessage("END OF UPDATE" + Environment.NewLine);
                     	    break;
                     	}
