@@ -55,16 +55,17 @@ namespace Solbelia.ZWaveCommander
 
 			DataGridViewComboBoxColumn zone = new DataGridViewComboBoxColumn();
 			zone.HeaderText = "Zone";
-			zone.DataSource = preferences.Zones;
-			zone.ValueMember = "ZoneId";
-			zone.DisplayMember = "ZoneName";
+			foreach (ZoneWrapper z in preferences.Zones)
+			{
+				zone.Items.Add(z.ToString());
+			}
 			devicesGrid = Grid(Column(new DataGridViewTextBoxColumn(), "Node", true), Column(new DataGridViewTextBoxColumn(), "Name", false),
 				zone, Column(new DataGridViewCheckBoxColumn(), "Sunset", false), Column(new DataGridViewCheckBoxColumn(), "Display", false),
 				Column(new DataGridViewCheckBoxColumn(), "Growl", false), Column(new DataGridViewCheckBoxColumn(), "Quick contact closure", false));
 			foreach (ZWaveDeviceWrapper d in notificationIcon.devices)
 			{
 				ZwaveDeviceProperties p = d.Properties;
-				devicesGrid.Rows[devicesGrid.Rows.Add(p.NodeId, d.Name, p.ZoneId, p.Sunset, p.Display, p.GrowlNotification, p.QuickContactClosure)].Tag = d;
+				devicesGrid.Rows[devicesGrid.Rows.Add(p.NodeId, d.Name, ZoneText(p.ZoneId), p.Sunset, p.Display, p.GrowlNotification, p.QuickContactClosure)].Tag = d;
 			}
 			scenesGrid = Grid(Column(new DataGridViewTextBoxColumn(), "Scene", true), Column(new DataGridViewTextBoxColumn(), "Name", false),
 				Column(new DataGridViewCheckBoxColumn(), "Display", false));
@@ -92,6 +93,15 @@ namespace Solbelia.ZWaveCommander
 			Controls.Add(tabs);
 			Controls.Add(version);
 			Controls.Add(Buttons(DockStyle.Bottom, Button("Cancel", delegate { Close(); }), Button("Save", OnSave)));
+		}
+
+		/// <summary>
+		/// The zone as the zone column lists it; a zone the list lacks shows as its id alone.
+		/// </summary>
+		private string ZoneText(byte zoneId)
+		{
+			ZoneWrapper zone = preferences.Zones.Find(z => z.ZoneId == zoneId);
+			return zone == null ? Convert.ToString(zoneId) : zone.ToString();
 		}
 
 		private NumericUpDown AddNumber(string label, double value, decimal maximum, int decimals)
@@ -178,6 +188,10 @@ namespace Solbelia.ZWaveCommander
 
 		private void OnSave(object sender, EventArgs e)
 		{
+			// Takes the cell still being edited, as a grid keeps it apart until it loses focus.
+			devicesGrid.EndEdit();
+			scenesGrid.EndEdit();
+			zonesGrid.EndEdit();
 			preferences.TcpPort = (int)tcpPort.Value;
 			preferences.HttpPort = (int)httpPort.Value;
 			preferences.TcpMaxConnections = (int)tcpMaxConnections.Value;
@@ -197,7 +211,8 @@ namespace Solbelia.ZWaveCommander
 				{
 					d.Name = name;
 				}
-				d.Properties.ZoneId = Convert.ToByte(row.Cells[2].Value);
+				// "3 - Zone 03" is zone 3.
+				d.Properties.ZoneId = Convert.ToByte(Convert.ToString(row.Cells[2].Value).Split(' ')[0]);
 				d.Properties.Sunset = (bool)row.Cells[3].Value;
 				d.Properties.Display = (bool)row.Cells[4].Value;
 				d.Properties.GrowlNotification = (bool)row.Cells[5].Value;

@@ -44,7 +44,7 @@ namespace ZWaveCommander.Tests
 				Field<ComboBox>(form, "COM port").Text = "/dev/ttyUSB0";
 				DataGridViewRow device = Grid(form, "Devices").Rows.Cast<DataGridViewRow>().First(r => (byte)r.Cells[0].Value == 2);
 				device.Cells[1].Value = "Garden";
-				device.Cells[2].Value = (byte)4;
+				device.Cells[2].Value = "4 - Zone 04";
 				Grid(form, "Scenes").Rows[1].Cells[1].Value = "Dinner";
 				Click(form, "Save");
 				Assert.True(form.IsDisposed);
