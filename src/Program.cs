@@ -36,7 +36,6 @@ internal class AppEntry
 /// </summary>
 internal class Bootstrapper
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void Initialize()
     {
         if (!LogManager.GetRepository().Configured)
