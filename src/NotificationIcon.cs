@@ -864,9 +864,10 @@ namespace Solbelia.ZWaveCommander
 			}
 			catch (Exception exc)
 			{
-         		log.Error("Exiting connection from client [" + clientSocket.RemoteEndPoint.ToString() +"] " + exc.Message, exc);
+         		log.Error("Exiting connection from client #" + socketPacket.m_clientNumber + " " + exc.Message, exc);
          		byte[] msg = Encoding.UTF8.GetBytes("ERROR " + exc.Message + System.Environment.NewLine);
-             	clientSocket.Send(msg);
+             	//a client that has reset its connection gets no reply, and no exception is thrown
+             	clientSocket.Send(msg, 0, msg.Length, SocketFlags.None, out SocketError sendError);
 				//sleep for 3 seconds so they can read the error
 				Thread.Sleep(3000);
          		Close(socketPacket);
@@ -880,7 +881,7 @@ namespace Solbelia.ZWaveCommander
 		private void Close(SocketPacket socket)
 		{
 			Socket clientSocket = socket.m_currentSocket;
-         	log.Warn("Closing the client socket: " + clientSocket.RemoteEndPoint.ToString() + ".");
+         	log.Warn("Closing the client socket of client #" + socket.m_clientNumber + ".");
 			try
 			{
 				//remove the client from the ClientSocketList and close the socket

@@ -154,6 +154,15 @@ namespace ZWaveCommander.Tests
 		}
 
 		/// <summary>
+		/// Drops the connection abruptly (a reset), as a client that is killed does.
+		/// </summary>
+		public void Reset()
+		{
+			tcp.Client.LingerState = new LingerOption(true, 0);
+			tcp.Client.Close();
+		}
+
+		/// <summary>
 		/// Closes its side and waits for the server to drop the connection, so that no later
 		/// broadcast reaches it.
 		/// </summary>

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ControlThink.ZWave.Devices.Specific;
 using Solbelia.ZWaveCommander;
 using Xunit;
@@ -169,6 +171,20 @@ namespace ZWaveCommander.Tests
 				NotificationIcon.preferences.UseFahrenheit = false;
 				Assert.Equal("OK Containment Temp [18.9c] Cool SP set to [17", client.Send("ZWAVE_THERMOSTAT_TEMPERATURE~5~3~17", "OK")[0]);
 				Assert.Equal(62.6m, ((GeneralThermostat)Running.Device(5)).ThermostatSetpoints[ThermostatSetpointType.Cooling].Temperature.ToFahrenheit());
+			}
+		}
+
+		[Fact]
+		public void ClientThatResetsIsDroppedAndANewClientStillLogsIn()
+		{
+			Client gone = new Client();
+			gone.Login("1234");
+			gone.Reset();
+			Thread.Sleep(1000);
+			using (Client client = new Client())
+			{
+				Assert.StartsWith("OK Login", client.Login("1234"));
+				Assert.Equal("END OF LIST", client.Send("ZWAVE_LIST", "END").Last());
 			}
 		}
 
