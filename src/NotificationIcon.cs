@@ -39,6 +39,7 @@ namespace Solbelia.ZWaveCommander
 		public static Preferences preferences = null;
 		public static GrowlNotify growl = null;
 		private NetService netService;
+		private NetService tcpNetService;
 
 		/// <summary>
 		/// A timer used to soak time and monitor the sunrise/sunset times.
@@ -108,6 +109,7 @@ namespace Solbelia.ZWaveCommander
 
 			StartTcpServerIfNecessary();
 			server.Prefixes.Add("http://*:" + preferences.HttpPort + "/");
+			server.AuthenticationSchemes = AuthenticationSchemes.Basic;
 			server.Start();
 			ThreadPool.QueueUserWorkItem(new WaitCallback(HttpListenerLoop));
 
@@ -188,18 +190,7 @@ namespace Solbelia.ZWaveCommander
 				double hour = utcDate.Hour;
 				double min = utcDate.Minute;
 				double sec = utcDate.Second;
-				double timeZone = stretcheDate.Hour;
-
-				double tz = (hour - timeZone);
-				if (tz < 0.0)
-				{
-					tz = (tz + 24.0);
-				}
-
-				if (tz > 24.0)
-				{
-					tz = (tz - 24.0);
-				}
+				double tz = -TimeZoneInfo.Local.GetUtcOffset(utcDate).TotalHours;
 				    
 				double dlat = System.Convert.ToDouble(preferences.Latitude);
 				double dlon = System.Convert.ToDouble(preferences.Longitude);
@@ -399,7 +390,12 @@ namespace Solbelia.ZWaveCommander
                 {
                 	const string setUrl = "/setJsonLevel";
 	                string uri = contex.Request.RawUrl;
-	                if (uri.Contains(setUrl))
+	                if (uri.Contains(setUrl) && (contex.User == null || ((HttpListenerBasicIdentity)contex.User.Identity).Password != preferences.Password))
+	                {
+	                    response.StatusCode = 401;
+	                    response.AddHeader("WWW-Authenticate", "Basic realm=\"ZWaveCommander\"");
+	                }
+	                else if (uri.Contains(setUrl))
 	                {
 	                	string status = request.QueryString["status"];
 						byte node = Convert.ToByte( request.QueryString["outlet"] );
@@ -592,6 +588,7 @@ namespace Solbelia.ZWaveCommander
 			
 			if (!clientSocket.Connected)
 			{
+				Close(socketPacket);
 				return;
 			}
 			
@@ -925,6 +922,9 @@ namespace Solbelia.ZWaveCommander
             if (netService != null) {
             	netService.Stop();
             }
+            if (tcpNetService != null) {
+            	tcpNetService.Stop();
+            }
 		}
 	
 		/// <summary>
@@ -949,17 +949,20 @@ namespace Solbelia.ZWaveCommander
    		if (msg.Length > 0)
    		{
 			byte[]  byData = System.Text.Encoding.UTF8.GetBytes(msg);
-			foreach (Socket clientSocket in socketClientList)
+			lock (socketClientList)
 			{
-				if (clientSocket != null)
+				foreach (Socket clientSocket in socketClientList)
 				{
-					if (log.IsDebugEnabled)
+					if (clientSocket != null)
 					{
-						log.Debug("Sending to " + clientSocket.RemoteEndPoint.ToString() + " msg " + msg.TrimEnd(Environment.NewLine.ToCharArray()).ToUpper());
+						if (log.IsDebugEnabled)
+						{
+							log.Debug("Sending to " + clientSocket.RemoteEndPoint.ToString() + " msg " + msg.TrimEnd(Environment.NewLine.ToCharArray()).ToUpper());
+						}
+						clientSocket.Send(byData);
 					}
-					clientSocket.Send(byData);
 				}
-         	}
+			}
       	}            
    	}
 
@@ -1003,6 +1006,7 @@ namespace Solbelia.ZWaveCommander
 				catch (System.Exception ex)
 				{
 					log.Error("Error in ZWaveConnect", ex);
+					retValue = false;
             	}
         	}
 
@@ -1213,7 +1217,7 @@ namespace Solbelia.ZWaveCommander
             	{
             	 	log.Error("Error in ZWaveDeviceLevel", ex);
             	 	string msg = "ERROR Setting level: " + ex.Message + Environment.NewLine;
-    				SendMessageToClient( msg, clientCount);
+    				BroadcastMessage(msg);
             	}                            
             }
    		}           
@@ -1539,7 +1543,7 @@ namespace Solbelia.ZWaveCommander
 			
 			netService.TXTRecordData = NetService.DataFromTXTRecordDictionary(conf);
 			netService.Publish();
-			
+			tcpNetService = netService;
 			
 			type = "_http._tcp.";
 			name = "ZWaveCommander " + System.Environment.MachineName;

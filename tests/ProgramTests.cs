@@ -49,7 +49,7 @@ namespace ZWaveCommander.Tests
 					{
 						try
 						{
-							answer = new WebClient().DownloadString("http://127.0.0.1:" + httpPort + "/setJsonLevel?status=poll&outlet=0");
+							answer = Running.Web("1234").DownloadString("http://127.0.0.1:" + httpPort + "/setJsonLevel?status=poll&outlet=0");
 						}
 						catch (WebException)
 						{
@@ -86,13 +86,20 @@ namespace ZWaveCommander.Tests
 			try
 			{
 				string url = "http://127.0.0.1:" + NotificationIcon.preferences.HttpPort;
-				string answer = new WebClient().DownloadString(url + "/setJsonLevel?status=level&outlet=3&level=255");
+				Running.Device(3).Level = 0;
+				foreach (WebClient stranger in new[] { new WebClient(), Running.Web("4321") })
+				{
+					WebException refused = Assert.Throws<WebException>(() => stranger.DownloadString(url + "/setJsonLevel?status=level&outlet=3&level=255"));
+					Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+				}
+				Assert.Equal(0, Running.Device(3).Level);
+				string answer = Running.Web("1234").DownloadString(url + "/setJsonLevel?status=level&outlet=3&level=255");
 				Assert.Equal(255, Running.Device(3).Level);
 				Assert.Contains("devicelevel~Lamp~3~255~ZWaveDevice\n", answer);
 				Assert.DoesNotContain("Basement", answer);
-				new WebClient().DownloadString(url + "/setJsonLevel?status=onScene&outlet=7");
+				Running.Web("1234").DownloadString(url + "/setJsonLevel?status=onScene&outlet=7");
 				Assert.Equal(30, Running.Device(3).Level);
-				WebException forbidden = Assert.Throws<WebException>(() => new WebClient().DownloadString(url + "/index.html"));
+				WebException forbidden = Assert.Throws<WebException>(() => Running.Web("1234").DownloadString(url + "/index.html"));
 				Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)forbidden.Response).StatusCode);
 			}
 			finally
@@ -126,6 +133,7 @@ namespace ZWaveCommander.Tests
 		{
 			NotificationIcon.preferences.ZwaveDeviceProperties[2].Sunset = true;
 			NotificationIcon.preferences.PollIntervalInMinutes = 1;
+			string zone = Environment.GetEnvironmentVariable("TZ");
 			try
 			{
 				Running.Device(3).Level = 77;
@@ -137,9 +145,17 @@ namespace ZWaveCommander.Tests
 				Assert.Equal(255, Running.Device(2).Level);
 				Assert.Equal(77, Running.Device(3).Level);
 				Assert.Equal(77, running.Icon.devices.Find(d => d.Properties.NodeId == 3).Level);
+
+				// a zone east of UTC, half an hour off the hour
+				Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+				TimeZoneInfo.ClearCachedData();
+				Assert.Contains("Sunrise has occurred", AtSunEvent(SunCalculator.calcSunriseUTC));
+				Assert.Equal(0, Running.Device(2).Level);
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
 				NotificationIcon.preferences.ZwaveDeviceProperties[2].Sunset = false;
 			}
 		}
@@ -152,7 +168,7 @@ namespace ZWaveCommander.Tests
 			while (true)
 			{
 				DateTime now = DateTime.Now, utc = DateTime.UtcNow;
-				double target = now.Hour * 60 + now.Minute + 60 * ((utc.Hour - now.Hour + 24) % 24);
+				double target = now.Hour * 60 + now.Minute - TimeZoneInfo.Local.GetUtcOffset(utc).TotalMinutes;
 				double jd = SunCalculator.calcJD(utc.Year, utc.Month, utc.Day);
 				for (double lat = -65; lat <= 65; lat += 1)
 				{

@@ -53,6 +53,16 @@ namespace ZWaveCommander.Tests
 			return port;
 		}
 
+		/// <summary>
+		/// An HTTP client that logs in with the given password.
+		/// </summary>
+		public static WebClient Web(string password)
+		{
+			WebClient web = new WebClient();
+			web.Credentials = new NetworkCredential("user", password);
+			return web;
+		}
+
 		public static ZWaveDevice Device(byte node)
 		{
 			return NotificationIcon.controller.Devices.GetByNodeID(node);
