@@ -466,6 +466,11 @@ namespace Solbelia.ZWaveCommander
 	                    response.OutputStream.WriteByte(0);		                    	
 	              	}
     			}
+                catch
+                {
+                    response.StatusCode = 400;
+                    throw;
+                }
                 finally
                 {
                     if (response != null)
@@ -907,11 +912,14 @@ namespace Solbelia.ZWaveCommander
 				socket.Close();
 			}
             
-			foreach (Socket cSocket in this.socketClientList)
+			lock (this.socketClientList)
 			{
-				if (cSocket != null)
+				foreach (Socket cSocket in this.socketClientList)
 				{
-					cSocket.Close();
+					if (cSocket != null)
+					{
+						cSocket.Close();
+					}
 				}
 			}
       		

@@ -101,6 +101,8 @@ namespace ZWaveCommander.Tests
 				Assert.Equal(30, Running.Device(3).Level);
 				WebException forbidden = Assert.Throws<WebException>(() => Running.Web("1234").DownloadString(url + "/index.html"));
 				Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)forbidden.Response).StatusCode);
+				WebException bad = Assert.Throws<WebException>(() => Running.Web("1234").DownloadString(url + "/setJsonLevel?status=dim&outlet=3"));
+				Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)bad.Response).StatusCode);
 			}
 			finally
 			{
