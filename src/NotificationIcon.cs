@@ -187,7 +187,6 @@ namespace Solbelia.ZWaveCommander
 				double year = utcDate.Year;
 				double month = utcDate.Month;
 				double day = utcDate.Day;
-				double hour = utcDate.Hour;
 				double min = utcDate.Minute;
 				double sec = utcDate.Second;
 				double tz = -TimeZoneInfo.Local.GetUtcOffset(utcDate).TotalHours;
