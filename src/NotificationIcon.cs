@@ -179,27 +179,22 @@ namespace Solbelia.ZWaveCommander
 			try
 			{
 				DateTime utcDate = System.DateTime.UtcNow;
-				DateTime stretcheDate = System.DateTime.Now;
-				double minutes = (stretcheDate.TimeOfDay.Hours * 60) + 
-					stretcheDate.TimeOfDay.Minutes;
+				DateTime localDate = System.DateTime.Now;
+				double minutes = (localDate.TimeOfDay.Hours * 60) + 
+					localDate.TimeOfDay.Minutes;
             	log.DebugFormat("Time right now is: {0}", Convert.ToString(minutes));
 
-				double year = utcDate.Year;
-				double month = utcDate.Month;
-				double day = utcDate.Day;
-				double min = utcDate.Minute;
-				double sec = utcDate.Second;
 				double tz = -TimeZoneInfo.Local.GetUtcOffset(utcDate).TotalHours;
 				    
-				double dlat = System.Convert.ToDouble(preferences.Latitude);
-				double dlon = System.Convert.ToDouble(preferences.Longitude);
-				double jd = SunCalculator.calcJD((int)year, (int)month, (int)day);
+				double dlat = preferences.Latitude;
+				double dlon = preferences.Longitude;
+				double jd = SunCalculator.calcJD(utcDate.Year, utcDate.Month, utcDate.Day);
 
 				double sunrise = System.Math.Floor(SunCalculator.calcSunriseUTC(jd, dlat, dlon));
 				
-				double miss = sunrise - (60 * tz);
+				double localSunrise = sunrise - (60 * tz);
 
-				if (miss == minutes)
+				if (localSunrise == minutes)
 				{
 					log.InfoFormat("Sunrise at: {0}.", Convert.ToString(sunrise));
                         
@@ -219,11 +214,11 @@ namespace Solbelia.ZWaveCommander
 				}
 
 				double sunset = System.Math.Floor(SunCalculator.calcSunsetUTC(jd, dlat, dlon));
-				double miss_calc = sunset - (60 * tz);
+				double localSunset = sunset - (60 * tz);
 
-				log.Debug(string.Concat("Sunrise: ", Convert.ToString(miss), "; Sunset: ", Convert.ToString(miss_calc)));
+				log.Debug(string.Concat("Sunrise: ", Convert.ToString(localSunrise), "; Sunset: ", Convert.ToString(localSunset)));
 
-				if (miss_calc == minutes)
+				if (localSunset == minutes)
 				{
 					log.InfoFormat("Sunset at: {0}.", Convert.ToString(sunset));
                         
