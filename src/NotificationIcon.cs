@@ -335,12 +335,12 @@ namespace Solbelia.ZWaveCommander
 	        	HttpListener listener = (HttpListener)result.AsyncState;
 	
 	            // Call EndGetContext to complete the asynchronous operation.
-	            HttpListenerContext contex = null;
+	            HttpListenerContext context = null;
 	            if (listener != null)
 	            {
 	                try
 	                {
-	                    contex = listener.EndGetContext(result);
+	                    context = listener.EndGetContext(result);
 	                }
 	                catch (Exception exc)
 	                {
@@ -355,16 +355,15 @@ namespace Solbelia.ZWaveCommander
 	                }
 	            }
 	            
-	            if (contex == null)
+	            if (context == null)
 	            {
 	            	return;
 	            }
 	
                 log.DebugFormat("Entering HttpListenerCallback {0}", DateTime.Now.ToString());
                
-	            HttpListenerRequest request = contex.Request;
-                log.DebugFormat("HttpListenerCallback on port {0} contex.Request.RawUrl is {1}", preferences.HttpPort, request.RawUrl);
-                IEnumerator enumerator = request.QueryString.GetEnumerator();
+	            HttpListenerRequest request = context.Request;
+                log.DebugFormat("HttpListenerCallback on port {0} context.Request.RawUrl is {1}", preferences.HttpPort, request.RawUrl);
                 foreach (string queryKey in request.QueryString)
                 {
  	               	log.DebugFormat("HttpListenerCallback {0} = {1}", queryKey, request.QueryString[queryKey]);    	
@@ -379,12 +378,12 @@ namespace Solbelia.ZWaveCommander
                     }
                 }
                 
-	            HttpListenerResponse response = contex.Response;
+	            HttpListenerResponse response = context.Response;
                 try
                 {
                 	const string setUrl = "/setJsonLevel";
-	                string uri = contex.Request.RawUrl;
-	                if (uri.Contains(setUrl) && (contex.User == null || ((HttpListenerBasicIdentity)contex.User.Identity).Password != preferences.Password))
+	                string uri = context.Request.RawUrl;
+	                if (uri.Contains(setUrl) && (context.User == null || ((HttpListenerBasicIdentity)context.User.Identity).Password != preferences.Password))
 	                {
 	                    response.StatusCode = 401;
 	                    response.AddHeader("WWW-Authenticate", "Basic realm=\"ZWaveCommander\"");
