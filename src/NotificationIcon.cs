@@ -607,7 +607,7 @@ namespace Solbelia.ZWaveCommander
 					char[] chars = new char[iRx +  1];
 					//decode the data in the byte buffer to a string
 					Decoder decoder = Encoding.UTF8.GetDecoder();
-					int charLen = decoder.GetChars(socketPacket.dataBuffer, 0, iRx, chars, 0);
+					decoder.GetChars(socketPacket.dataBuffer, 0, iRx, chars, 0);
 					System.String socketData = new System.String(chars);
 
 					// process socket data
@@ -846,7 +846,7 @@ namespace Solbelia.ZWaveCommander
        		catch (SocketException exc)
 			{
          		//this is how a client disconnects (abruptly i might add!
-         		if (exc.ErrorCode == 10054)
+         		if (exc.SocketErrorCode == SocketError.ConnectionReset)
          		{
          			log.Warn("Client #" + socketPacket.m_clientNumber + " disconnected forcefully.");
          		}
