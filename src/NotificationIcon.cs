@@ -1289,34 +1289,34 @@ namespace Solbelia.ZWaveCommander
 					}
 					else if (device is GeneralThermostat)
 					{
-   						GeneralThermostat therm20 = (GeneralThermostat) controller.Devices.GetByNodeID(NodeId);
+   						GeneralThermostat therm = (GeneralThermostat) controller.Devices.GetByNodeID(NodeId);
 
    						switch (ModeId)
 						{
 							case 0:
-								therm20.ThermostatMode = ThermostatMode.Off;
+								therm.ThermostatMode = ThermostatMode.Off;
 								break;
 							case 1:
-								therm20.ThermostatMode = ThermostatMode.Auto;
+								therm.ThermostatMode = ThermostatMode.Auto;
 								break;
 							case 2:
-								therm20.ThermostatMode = ThermostatMode.Heat;
+								therm.ThermostatMode = ThermostatMode.Heat;
 								break;
 							case 3:
-								therm20.ThermostatMode = ThermostatMode.Cool;
+								therm.ThermostatMode = ThermostatMode.Cool;
 								break;
 							case 4:
-								therm20.ThermostatFanMode = ThermostatFanMode.OnLow;
+								therm.ThermostatFanMode = ThermostatFanMode.OnLow;
 								break;
 							case 5:
-								therm20.ThermostatFanMode = ThermostatFanMode.AutoLow;
+								therm.ThermostatFanMode = ThermostatFanMode.AutoLow;
 								break;
 						}
-						string tempString = (preferences.UseFahrenheit ? (therm20.ThermostatTemperature.ToFahrenheit() + "f") : (therm20.ThermostatTemperature.ToCelsius() + "c"));
-				  		status = "Containment Temp[" + tempString + Convert.ToString(therm20.ThermostatOperatingState);
+						string tempString = (preferences.UseFahrenheit ? (therm.ThermostatTemperature.ToFahrenheit() + "f") : (therm.ThermostatTemperature.ToCelsius() + "c"));
+				  		status = "Containment Temp[" + tempString + Convert.ToString(therm.ThermostatOperatingState);
 				  		try
 				  		{
-				  			status = status + " FanState: " + Convert.ToString(therm20.ThermostatFanState);
+				  			status = status + " FanState: " + Convert.ToString(therm.ThermostatFanState);
 				  		}
 				  		catch (Exception) 
 				  		{
@@ -1342,7 +1342,6 @@ namespace Solbelia.ZWaveCommander
   			{
 	  			log.Debug("Mode ID = " + ModeId + "   Temp = "  + Convert.ToString(Temp) + ".");
  			}
-  			tempUpDown = "";
   			if (controller.IsConnected)
    			{
    				try
@@ -1371,21 +1370,21 @@ namespace Solbelia.ZWaveCommander
    					}
    					else if (device is GeneralThermostat)
    					{
-   						GeneralThermostat therm20 = (GeneralThermostat) controller.Devices.GetByNodeID(NodeId);
+   						GeneralThermostat therm = (GeneralThermostat) controller.Devices.GetByNodeID(NodeId);
    						Temperature temp = new Temperature((decimal) Temp, 
    							(preferences.UseFahrenheit ? TemperatureScale.Fahrenheit : TemperatureScale.Celsius));
    						switch (ModeId)
 						{
 							case 2: // Set Heat Setpoint Value
-								therm20.ThermostatSetpoints[ThermostatSetpointType.Heating].Temperature = temp;
+								therm.ThermostatSetpoints[ThermostatSetpointType.Heating].Temperature = temp;
 								tempUpDown = "Heat SP"; 
 								break;
 							case 3: // Set Cool Setpoint 
-						    	therm20.ThermostatSetpoints[ThermostatSetpointType.Cooling].Temperature = temp;
+						    	therm.ThermostatSetpoints[ThermostatSetpointType.Cooling].Temperature = temp;
 						    	tempUpDown = "Cool SP";  
 								break;
 						}
-						string currentTemp = (preferences.UseFahrenheit ? therm20.ThermostatTemperature.ToFahrenheit() + "f" : therm20.ThermostatTemperature.ToCelsius() + "c");
+						string currentTemp = (preferences.UseFahrenheit ? therm.ThermostatTemperature.ToFahrenheit() + "f" : therm.ThermostatTemperature.ToCelsius() + "c");
 				  		status = "Containment Temp [" + currentTemp + "] " + tempUpDown + " set to [" + Temp;
    					}
     			}
