@@ -19,8 +19,7 @@ namespace Solbelia.ZWaveCommander
 		/// </summary>
 		public XmlSchema GetSchema()
 		{
-			XmlSchema schema = null;
-			return schema;
+			return null;
 		}
 
 		/// <summary>

@@ -21,12 +21,10 @@ namespace Solbelia.ZWaveCommander
         /// Constructs a ZWaveDeviceWrapper class
         ///</summary>
         public ZWaveDeviceWrapper()
-            : base()
         {
             zDevice = null;
             sName = null;
             bLevel = 0;
-            zDeviceProperties = null;
             logger.Warn("@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@---Creating Default ZWAVEDEVICEWRAPPER");
             // This gives the Name getter a properties object. Without one, reading Name would
             // throw, and with it an empty wrapper reports "default".
@@ -40,12 +38,9 @@ namespace Solbelia.ZWaveCommander
         ///<param name="zwaveDeviceProperties">custom device properties</param>
         public ZWaveDeviceWrapper(ControlThink.ZWave.Devices.ZWaveDevice zwaveDevice,
                 ZwaveDeviceProperties zwaveDeviceProperties)
-            : base()
         {
-            zDevice = null;
             sName = null;
             bLevel = 0;
-            zDeviceProperties = null;
             zDevice = zwaveDevice;
             zDeviceProperties = zwaveDeviceProperties;
         }
@@ -168,8 +163,7 @@ namespace Solbelia.ZWaveCommander
             {
                 // This throws when there is no device, which is why the string methods check
                 // zDevice first.
-                string sID = Convert.ToString(zDevice.NodeID);
-                return sID;
+                return Convert.ToString(zDevice.NodeID);
             }
         }
 
@@ -247,18 +241,17 @@ namespace Solbelia.ZWaveCommander
         ///</summary>
         public override string ToString()
         {
-            string sString;
+            string msg;
             if (zDevice != null)
             {
-                sString = Name + " (" + Type + ") id=" + NodeId;
+                msg = Name + " (" + Type + ") id=" + NodeId;
             }
             else
             {
-                sString = "NO NAME";
+                msg = "NO NAME";
             }
-            logger.Debug(sString);
-            string str = sString;
-            return str;
+            logger.Debug(msg);
+            return msg;
         }
 
         ///<summary>
@@ -266,20 +259,19 @@ namespace Solbelia.ZWaveCommander
         ///</summary>
         public string ToSocketString()
         {
-            string sString;
+            string msg;
             if (zDevice != null)
             {
                 // Fields are separated by "~", so a name containing "~" adds a field. Level is the
                 // cached value, so call AskForLevelFromDevice first for a current reading.
-                sString = "devicelevel~" + Name + "~" + NodeId + "~" + Level + "~" + Type;
+                msg = "devicelevel~" + Name + "~" + NodeId + "~" + Level + "~" + Type;
             }
             else
             {
-                sString = "NO NAME";
+                msg = "NO NAME";
             }
-            logger.Debug(sString);
-            string str = sString;
-            return str;
+            logger.Debug(msg);
+            return msg;
         }
 
         ///<summary>
@@ -287,18 +279,17 @@ namespace Solbelia.ZWaveCommander
         ///</summary>
         public string ToUpdateSocketString()
         {
-            string sString;
+            string msg;
             if (zDevice != null)
             {
-                sString = "DEVICEUPDATELEVEL~" + Name + "~" + NodeId + "~" + Level + "~" + Type;
+                msg = "DEVICEUPDATELEVEL~" + Name + "~" + NodeId + "~" + Level + "~" + Type;
             }
             else
             {
-                sString = "NO NAME";
+                msg = "NO NAME";
             }
-            logger.Debug(sString);
-            string str = sString;
-            return str;
+            logger.Debug(msg);
+            return msg;
         }
 
         ///<summary>
@@ -307,8 +298,7 @@ namespace Solbelia.ZWaveCommander
         public int CompareTo(ZWaveDeviceWrapper other)
         {
             // Throws if other is null. Equal names sort as equal.
-            int iCompareTo = Name.CompareTo(other.Name);
-            return iCompareTo;
+            return Name.CompareTo(other.Name);
         }
 
         ///<summary>
@@ -335,8 +325,7 @@ namespace Solbelia.ZWaveCommander
         ///<param name="other">the other device to compare</param>
         public bool Equals(ZWaveDeviceWrapper other)
         {
-            bool b = other != null && Name == other.Name;
-            return b;
+            return other != null && Name == other.Name;
         }
 
         ///<summary>
@@ -346,8 +335,7 @@ namespace Solbelia.ZWaveCommander
         {
             // Equality, hashing and ordering all use Name. Renaming a wrapper while it sits in a
             // hash set, dictionary or sorted list breaks lookups there.
-            int i = Name.GetHashCode();
-            return i;
+            return Name.GetHashCode();
         }
     }
 }

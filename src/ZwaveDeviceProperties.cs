@@ -57,7 +57,6 @@ namespace Solbelia.ZWaveCommander
 		/// <param name="nodeId">The NODE id of the device</param>
 		public ZwaveDeviceProperties(byte nodeId)
 		{
-			this.nodeId = 0;
 			zoneId = 0;
 			friendlyName = null;
 			sunset = false;
