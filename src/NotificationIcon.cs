@@ -872,11 +872,11 @@ namespace Solbelia.ZWaveCommander
 		/// <summary>
 		/// Closes the socket connection.
 		/// </summary>
-		/// <param name="socket">the socket to close</param>
-		private void Close(SocketPacket socket)
+		/// <param name="socketPacket">the client whose socket to close</param>
+		private void Close(SocketPacket socketPacket)
 		{
-			Socket clientSocket = socket.m_currentSocket;
-         	log.Warn("Closing the client socket of client #" + socket.m_clientNumber + ".");
+			Socket clientSocket = socketPacket.m_currentSocket;
+         	log.Warn("Closing the client socket of client #" + socketPacket.m_clientNumber + ".");
 			try
 			{
 				//remove the client from the ClientSocketList and close the socket
@@ -1536,10 +1536,10 @@ namespace Solbelia.ZWaveCommander
 			Hashtable conf = new Hashtable();
 			conf.Add("status", "Starting up");
 			conf.Add("name", name);
-			conf.Add("machine", "" + Environment.MachineName);
-			conf.Add("os_version", "" + Environment.OSVersion.ToString());
-			conf.Add("ip_address", "" + Preferences.LocalIpAddress);
-			conf.Add("version", "" + Preferences.Version());
+			conf.Add("machine", Environment.MachineName);
+			conf.Add("os_version", Environment.OSVersion.ToString());
+			conf.Add("ip_address", Preferences.LocalIpAddress);
+			conf.Add("version", Preferences.Version());
 			
 			netService.TXTRecordData = NetService.DataFromTXTRecordDictionary(conf);
 			netService.Publish();
@@ -1558,10 +1558,10 @@ namespace Solbelia.ZWaveCommander
 			conf = new Hashtable();
 			conf.Add("status", "Starting up");
 			conf.Add("name", name);
-			conf.Add("machine", "" + Environment.MachineName);
-			conf.Add("os_version", "" + Environment.OSVersion.ToString());
-			conf.Add("ip_address", "" + Preferences.LocalIpAddress);
-			conf.Add("version", "" + Preferences.Version());
+			conf.Add("machine", Environment.MachineName);
+			conf.Add("os_version", Environment.OSVersion.ToString());
+			conf.Add("ip_address", Preferences.LocalIpAddress);
+			conf.Add("version", Preferences.Version());
 			
 			netService.TXTRecordData = NetService.DataFromTXTRecordDictionary(conf);
 			netService.Publish();			
