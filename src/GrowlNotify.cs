@@ -35,8 +35,7 @@ using System.Reflection;
  {
  	// Every notification carries Application.ProductName as its application name, so all types
  	// share one label.
- 	Notification n = new Notification(Application.ProductName, notificationName, id, title, text);
- return n;
+ 	return new Notification(Application.ProductName, notificationName, id, title, text);
  }
  /// <summary>
  /// Show a notification with the given paramaters.
