@@ -862,7 +862,7 @@ namespace Solbelia.ZWaveCommander
          		log.Error("Exiting connection from client #" + socketPacket.m_clientNumber + " " + exc.Message, exc);
          		byte[] msg = Encoding.UTF8.GetBytes("ERROR " + exc.Message + System.Environment.NewLine);
              	//a client that has reset its connection gets no reply, and no exception is thrown
-             	clientSocket.Send(msg, 0, msg.Length, SocketFlags.None, out SocketError sendError);
+             	clientSocket.Send(msg, 0, msg.Length, SocketFlags.None, out _);
 				//sleep for 3 seconds so they can read the error
 				Thread.Sleep(3000);
          		Close(socketPacket);
