@@ -534,7 +534,7 @@ namespace Solbelia.ZWaveCommander
 				
 				// the magical hello!
 				string msg = "[ Welcome to ZWaveCommander TCP server " + clientCount + "!"  + System.Environment.NewLine;
-               SendMessageToClient(msg, clientCount);
+               clientSocket.Send(System.Text.Encoding.UTF8.GetBytes(msg));
             
 				//now all the hookups have been made, we call our wait for data method, this will allow us to retrive any data the client may send up
 				WaitForData(clientSocket, clientCount, false);
