@@ -960,7 +960,8 @@ namespace Solbelia.ZWaveCommander
 						{
 							log.Debug("Sending to " + clientSocket.RemoteEndPoint.ToString() + " msg " + msg.TrimEnd(Environment.NewLine.ToCharArray()).ToUpper());
 						}
-						clientSocket.Send(byData);
+						//a client that has closed its end is left to its own close, and no exception is thrown
+						clientSocket.Send(byData, 0, byData.Length, SocketFlags.None, out _);
 					}
 				}
 			}

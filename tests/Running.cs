@@ -173,6 +173,14 @@ namespace ZWaveCommander.Tests
 		}
 
 		/// <summary>
+		/// Closes its end at once, without waiting for the server, as a client that has said goodbye does.
+		/// </summary>
+		public void Leave()
+		{
+			tcp.Close();
+		}
+
+		/// <summary>
 		/// Closes its side and waits for the server to drop the connection, so that no later
 		/// broadcast reaches it.
 		/// </summary>

@@ -189,6 +189,20 @@ namespace ZWaveCommander.Tests
 		}
 
 		[Fact]
+		public void AClientInItsGoodbyeDoesNotDropTheNextSender()
+		{
+			using (Client client = new Client())
+			{
+				client.Login("1234");
+				Client quitting = new Client();
+				Assert.Equal("ERROR Good bye!", quitting.Send("QUIT", "ERROR")[0]);
+				quitting.Leave();
+				Assert.Equal("OK Device 3 set to level [21", client.Send("ZWAVE_DEVICE_LEVEL~3~21", "OK").Last());
+				Assert.Equal("OK Device 3 set to level [22", client.Send("ZWAVE_DEVICE_LEVEL~3~22", "OK").Last());
+			}
+		}
+
+		[Fact]
 		public void QuitAndUnknownCommandsCloseTheConnection()
 		{
 			using (Client client = new Client())
