@@ -468,7 +468,7 @@ namespace Solbelia.ZWaveCommander
                 {
                     if (response != null)
 			        {
-			            ((IDisposable)response).Dispose();
+			            response.Close();
 			        }                	
                 }
           	}
