@@ -534,7 +534,7 @@ namespace Solbelia.ZWaveCommander
 				
 				// the magical hello!
 				string msg = "[ Welcome to ZWaveCommander TCP server " + clientCount + "!"  + System.Environment.NewLine;
-               clientSocket.Send(System.Text.Encoding.UTF8.GetBytes(msg));
+               SendMessageToClient(msg, clientSocket);
             
 				//now all the hookups have been made, we call our wait for data method, this will allow us to retrive any data the client may send up
 				WaitForData(clientSocket, clientCount, false);
@@ -932,12 +932,11 @@ namespace Solbelia.ZWaveCommander
 		/// Send the given message to a specific client.
 		/// </summary>
 		/// <param name="msg">the message to send</param>
-		/// <param name="clientNumber"></param>
-		private void SendMessageToClient(string msg, int clientNumber)
+		/// <param name="clientSocket">the client's socket</param>
+		private void SendMessageToClient(string msg, Socket clientSocket)
 		{
 			byte[]  byData = System.Text.Encoding.UTF8.GetBytes(msg);
         	// Dont want to send a broadcast.. just to this client..
-        	System.Net.Sockets.Socket clientSocket = socketClientList[clientNumber - 1];
         	clientSocket.Send(byData);		
 		}
 	
